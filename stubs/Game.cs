@@ -60,7 +60,7 @@ public abstract class EnemyAI : NetworkBehaviour {
     public Vector3 destination;
     public Coroutine searchCoroutine;
     public AISearchRoutine currentSearch;
-    public float AIIntervalTime = 0.2f;
+    const float AIIntervalTime = 0.2f;
     float nextInterval;
     /// <summary>
     /// Height of the eye above the feet, for the enemy's line of sight.
@@ -90,15 +90,15 @@ public abstract class EnemyAI : NetworkBehaviour {
     /// Targets the closest targetable player, seen within viewWidth when asked, or none. The
     /// current target stays unless another is closer by more than the buffer.
     /// </summary>
-    public void TargetClosestPlayer(float bufferDistance = 1.5f, bool requireLineOfSight = false, float viewWidth = 70f) {
+    public void TargetClosestPlayer(float bufferDistance, bool requireLineOfSight, float viewWidth) {
         float Distance(PlayerControllerB player) => Vector3.Distance(transform.position, player.transform.position);
         var candidates = StartOfRound.Instance.allPlayerScripts.Where(p => PlayerIsTargetable(p) && (!requireLineOfSight || CheckLineOfSightForPosition(p.gameplayCamera.transform.position, viewWidth, 60))).OrderBy(Distance).ToList();
         if(targetPlayer == null || !candidates.Contains(targetPlayer) || Distance(targetPlayer) - Distance(candidates[0]) > bufferDistance) targetPlayer = candidates.FirstOrDefault();
     }
 
-    public void StartSearch(Vector3 startOfSearch, AISearchRoutine newSearch = null) {
+    public void StartSearch(Vector3 startOfSearch) {
         StopSearch(currentSearch);
-        currentSearch = newSearch ?? new AISearchRoutine();
+        currentSearch = new AISearchRoutine();
         searchCoroutine = StartCoroutine(Wander(startOfSearch));
     }
     public void StopSearch(AISearchRoutine search) {

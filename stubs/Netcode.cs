@@ -10,7 +10,7 @@ namespace Unity.Netcode {
         public const ulong LocalClientId = 0;
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public void Spawn(bool destroyWithScene = false) => IsSpawned = true;
+        public void Spawn() => IsSpawned = true;
         public void Despawn(bool destroy = true) {
             IsSpawned = false;
             if(destroy) Object.Destroy(gameObject);

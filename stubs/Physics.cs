@@ -19,10 +19,9 @@ namespace UnityEngine {
         internal static BoxCollider[] Solid => Object.FindObjectsOfType<BoxCollider>().Where(b => b.enabled).ToArray();
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
     public struct RaycastHit {
         public Vector3 point;
-        public float distance;
     }
 
     public static class Physics {
@@ -42,7 +41,7 @@ namespace UnityEngine {
                     float a = (box.min[axis] - origin[axis]) / direction[axis], b = (box.max[axis] - origin[axis]) / direction[axis];
                     enter = Mathf.Max(enter, Mathf.Min(a, b)); exit = Mathf.Min(exit, Mathf.Max(a, b));
                 }
-                if(enter <= exit && enter < nearest) { nearest = enter; hitInfo = new RaycastHit { point = origin + direction * enter, distance = enter }; }
+                if(enter <= exit && enter < nearest) { nearest = enter; hitInfo = new RaycastHit { point = origin + direction * enter }; }
             }
             return nearest != float.MaxValue;
         }
