@@ -37,7 +37,7 @@ namespace UnityEngine {
             foreach(var behaviour in behaviours.Where(b => !b.started)) { behaviour.started = true; behaviour.Start(); }
             foreach(var behaviour in behaviours) if(behaviour.gameObject.activeInHierarchy) behaviour.Update();
             foreach(var coroutine in coroutines.ToList()) {
-                if(coroutines.Contains(coroutine) && Time.time >= coroutine.resumeAt) coroutine.MoveNext();
+                if(coroutines.Contains(coroutine) && Time.time > coroutine.resumeAt) coroutine.MoveNext();
             }
         }
     }
@@ -148,7 +148,7 @@ namespace UnityEngine {
         internal IEnumerator routine;
         internal float resumeAt;
         /// <summary>
-        /// A yielded null waits one frame, a WaitForSeconds its seconds.
+        /// A yielded null waits for the next frame, a WaitForSeconds for its seconds to pass.
         /// </summary>
         internal void MoveNext() {
             if(!routine.MoveNext()) { Engine.coroutines.Remove(this); return; }
