@@ -20,7 +20,7 @@ namespace Unity.Netcode {
 
     public class NetworkBehaviour : MonoBehaviour {
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
-        public ulong OwnerClientId => NetworkObject == null ? NetworkObject.LocalClientId : NetworkObject.OwnerClientId;
+        public ulong OwnerClientId => NetworkObject?.OwnerClientId ?? NetworkObject.LocalClientId;
         public bool IsServer => true;
         public bool IsOwner => OwnerClientId == NetworkObject.LocalClientId;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;

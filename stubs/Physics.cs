@@ -50,9 +50,10 @@ namespace UnityEngine {
         /// Tests points along the axis, close enough together for the short capsules asked for.
         /// </summary>
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) {
+            var boxes = BoxCollider.Solid;
             for(int i = 0; i <= 8; i++) {
                 Vector3 point = start + (end - start) * (i / 8f);
-                if(BoxCollider.Solid.Any(b => Vector3.Distance(b.ClosestPoint(point), point) <= radius)) return true;
+                if(boxes.Any(b => Vector3.Distance(b.ClosestPoint(point), point) <= radius)) return true;
             }
             return false;
         }
@@ -75,12 +76,14 @@ namespace UnityEngine.AI {
 
     public static class NavMesh {
         static System.Collections.Generic.IEnumerable<BoxCollider> Islands => BoxCollider.Solid.Where(b => b.walkable);
-        static Vector3 Top(BoxCollider island, Vector3 position) { var point = island.ClosestPoint(position); point.y = island.max.y; return point; }
+        /// <summary>
+        /// The point of an island's top face nearest to a position.
+        /// </summary>
+        internal static Vector3 Top(BoxCollider island, Vector3 position) { var point = island.ClosestPoint(position); point.y = island.max.y; return point; }
         /// <summary>
         /// The island a point stands on, or null off the navmesh.
         /// </summary>
         internal static BoxCollider IslandAt(Vector3 position) => Islands.FirstOrDefault(i => Vector3.Distance(Top(i, position), position) < 0.05f);
-        internal static Vector3 Clamp(BoxCollider island, Vector3 position) => Top(island, position);
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) {
             hit = default;
@@ -122,7 +125,7 @@ namespace UnityEngine.AI {
         public override void Update() {
             var island = NavMesh.IslandAt(transform.position);
             if(destination == null || island == null || speed <= 0f) return;
-            Vector3 toTarget = NavMesh.Clamp(island, destination.Value) - transform.position;
+            Vector3 toTarget = NavMesh.Top(island, destination.Value) - transform.position;
             transform.position += toTarget.normalized * Mathf.Min(speed * Time.deltaTime, toTarget.magnitude);
             toTarget.y = 0f;
             if(toTarget.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(toTarget);
