@@ -193,7 +193,7 @@ namespace ChiikawaCompany {
                         else HoldPosition();
                     } else if(character == Character.Chiikawa && distance < 1.5f) {
                         EndSearch();
-                        if(NavMesh.SamplePosition(transform.position + (transform.position - targetPlayer.transform.position).normalized * 3f, out NavMeshHit hit, 3f, -1)) SetDestinationToPosition(hit.position);
+                        if(NavMesh.SamplePosition(transform.position + (transform.position - targetPlayer.transform.position).normalized * 3f, out NavMeshHit hit, 3f, NavMesh.AllAreas)) SetDestinationToPosition(hit.position);
                     } else EnsureSearch();
                 }
                 break;
@@ -279,8 +279,8 @@ namespace ChiikawaCompany {
             // Five points 7 m out, straight away and turned 45 and 90 degrees either side; each
             // must snap to the navmesh within 2 m and have a complete path.
             foreach(float angle in new[] { 0f, 45f, -45f, 90f, -90f }) {
-                if(!NavMesh.SamplePosition(transform.position + Quaternion.Euler(0, angle, 0) * away.normalized * 7f, out NavMeshHit hit, 2f, -1)) continue;
-                if(!NavMesh.CalculatePath(transform.position, hit.position, -1, path) || path.status != NavMeshPathStatus.PathComplete) continue;
+                if(!NavMesh.SamplePosition(transform.position + Quaternion.Euler(0, angle, 0) * away.normalized * 7f, out NavMeshHit hit, 2f, NavMesh.AllAreas)) continue;
+                if(!NavMesh.CalculatePath(transform.position, hit.position, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete) continue;
                 float distanceFromThreat = (hit.position - lastThreatPosition).sqrMagnitude;
                 if(distanceFromThreat > bestDistance) { best = hit.position; bestDistance = distanceFromThreat; }
             }
@@ -403,8 +403,8 @@ namespace ChiikawaCompany {
                 // within 1.8 m, no more than 1.8 m below or above it, and a complete path from
                 // here.
                 foreach(var candidate in Object.FindObjectsOfType<GrabbableObject>().Where(IsGuideScrap).OrderByDescending(i => i.scrapValue)) {
-                    if(!NavMesh.SamplePosition(candidate.transform.position, out NavMeshHit hit, 1.8f, -1) || Mathf.Abs(hit.position.y - candidate.transform.position.y) > 1.8f) continue;
-                    if(!NavMesh.CalculatePath(transform.position, hit.position, -1, path) || path.status != NavMeshPathStatus.PathComplete) continue;
+                    if(!NavMesh.SamplePosition(candidate.transform.position, out NavMeshHit hit, 1.8f, NavMesh.AllAreas) || Mathf.Abs(hit.position.y - candidate.transform.position.y) > 1.8f) continue;
+                    if(!NavMesh.CalculatePath(transform.position, hit.position, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete) continue;
                     guideTarget = candidate; guideDestination = hit.position; break;
                 }
                 // A new or lost target drops it back to Friendly, which lets the arrival state and
@@ -559,7 +559,7 @@ namespace ChiikawaCompany {
         bool FindHauntPoint(PlayerControllerB player, out Vector3 point) {
             // Candidates are measured from the player's navmesh point, so the player must stand
             // within 2 m of the navmesh.
-            point = default; if(!NavMesh.SamplePosition(player.transform.position, out NavMeshHit start, 2f, -1)) return false;
+            point = default; if(!NavMesh.SamplePosition(player.transform.position, out NavMeshHit start, 2f, NavMesh.AllAreas)) return false;
             var path = new NavMeshPath(); Vector3 viewForward = player.gameplayCamera.transform.forward; viewForward.y = 0f;
             // Twenty candidates, tried in order from 8 m directly behind the player's horizontal
             // view, then 6, 10 and 4 m, each also at 135 and 90 degrees to either side. The first
@@ -569,9 +569,9 @@ namespace ChiikawaCompany {
                     // Rejects points that miss the navmesh, change level by more than 1.5 m or lie
                     // within 3 m of the player. Looking straight up or down gives a zero view
                     // vector, which puts every candidate at the start point and fails this check.
-                    if(!NavMesh.SamplePosition(start.position + Quaternion.Euler(0, angle, 0) * viewForward.normalized * distance, out NavMeshHit hit, 1.5f, -1) || Mathf.Abs(hit.position.y - start.position.y) > 1.5f || Vector3.Distance(player.transform.position, hit.position) < 3f) continue;
+                    if(!NavMesh.SamplePosition(start.position + Quaternion.Euler(0, angle, 0) * viewForward.normalized * distance, out NavMeshHit hit, 1.5f, NavMesh.AllAreas) || Mathf.Abs(hit.position.y - start.position.y) > 1.5f || Vector3.Distance(player.transform.position, hit.position) < 3f) continue;
                     if(player.HasLineOfSightToPosition(hit.position + Vector3.up * 0.4f, 70f, 25)) continue;
-                    if(!NavMesh.CalculatePath(start.position, hit.position, -1, path) || path.status != NavMeshPathStatus.PathComplete) continue;
+                    if(!NavMesh.CalculatePath(start.position, hit.position, NavMesh.AllAreas, path) || path.status != NavMeshPathStatus.PathComplete) continue;
                     // A small capsule 0.3 to 0.6 m above the point must be clear of level
                     // geometry.
                     if(Physics.CheckCapsule(hit.position + Vector3.up * 0.3f, hit.position + Vector3.up * 0.6f, 0.22f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) continue;

@@ -112,7 +112,7 @@ public abstract class EnemyAI : NetworkBehaviour {
         while(true) {
             yield return null;
             Vector3 offset = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * Random.Range(2f, 10f);
-            if(!NavMesh.SamplePosition(start + offset, out NavMeshHit hit, 3f, -1)) continue;
+            if(!NavMesh.SamplePosition(start + offset, out NavMeshHit hit, 3f, NavMesh.AllAreas)) continue;
             SetDestinationToPosition(hit.position);
             float giveUp = Time.time + 6f;
             while(Time.time < giveUp && Vector3.Distance(transform.position, hit.position) > 0.5f) yield return null;

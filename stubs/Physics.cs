@@ -75,6 +75,7 @@ namespace UnityEngine.AI {
     }
 
     public static class NavMesh {
+        public const int AllAreas = -1;
         static System.Collections.Generic.IEnumerable<BoxCollider> Islands => BoxCollider.Solid.Where(b => b.walkable);
         /// <summary>
         /// The point of an island's top face nearest to a position.
