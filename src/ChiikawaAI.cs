@@ -442,7 +442,7 @@ namespace ChiikawaCompany {
                     float pitch = t < 0.22f ? 659f : t < 0.44f ? 784f : 988f;
                     theta += 2 * System.Math.PI * pitch / 22050; wave[i] = (float)System.Math.Sin(theta) * Mathf.Sin(Mathf.PI * note) * 0.2f;
                 }
-                happySound = AudioClip.Create("Chiikawa_Happy_TEMPORARY", sampleCount, 1, 22050, false);
+                happySound = AudioClip.Create("Chiikawa_Happy", sampleCount, 1, 22050, false);
                 happySound.SetData(wave, 0);
             }
             creatureVoice.PlayOneShot(happySound, 0.8f);

@@ -29,7 +29,7 @@ public class JobTests {
         Vector3 toItem = goldBar.transform.position - chiikawa.transform.position;
         Assert.True(toItem.magnitude <= 1.25f);
         Assert.True(Vector3.Angle(chiikawa.transform.forward, toItem) < 1f);
-        Assert.Equal("Chiikawa_Happy_TEMPORARY", Assert.Single(chiikawa.creatureVoice.played).name);
+        Assert.Equal("Chiikawa_Happy", Assert.Single(chiikawa.creatureVoice.played).name);
         Assert.Equal("Gold bar ($90)", chiikawa.GuideDescription);
     }
 
