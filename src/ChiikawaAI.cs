@@ -38,7 +38,7 @@ namespace ChiikawaCompany {
         Vector3 lastPosition;
         float visualSpeed;
         Vector3 lastThreatPosition;
-        float lastSeenPlayer;
+        float lastSeenPlayerTime;
         string playing = "";
         float nextCry;
         /// <summary>
@@ -139,7 +139,7 @@ namespace ChiikawaCompany {
                 // targeted.
                 if(targetPlayer == null || !PlayerIsTargetable(targetPlayer)) TargetClosestPlayer(1.5f, true, 70f);
                 if(targetPlayer != null && PlayerIsTargetable(targetPlayer) && Vector3.Distance(transform.position, targetPlayer.transform.position) <= 12f && CheckLineOfSightForPosition(targetPlayer.gameplayCamera.transform.position, 100f, 12)) {
-                    lastSeenPlayer = Time.time;
+                    lastSeenPlayerTime = Time.time;
                     provokedUntil = Time.time + 5f;
                     lastThreatPosition = targetPlayer.transform.position;
                     // Seeing a player within 12 m while calm starts Angry, a 1.9 s standstill
@@ -154,7 +154,7 @@ namespace ChiikawaCompany {
                 } else if(state != State.Friendly) {
                     // Out of sight it gives up 5 s after last seeing the player; until then it
                     // keeps running its own timers and runs at 4.5 toward where it last saw them.
-                    if(Time.time - lastSeenPlayer >= 5f) {
+                    if(Time.time - lastSeenPlayerTime >= 5f) {
                         targetPlayer = null;
                         Change(State.Friendly);
                         agent.speed = 1.7f;
@@ -243,7 +243,7 @@ namespace ChiikawaCompany {
             // Without any player, the threat is placed just behind the creature, so fleeing heads
             // forward.
             lastThreatPosition = targetPlayer != null ? targetPlayer.transform.position : transform.position - transform.forward;
-            lastSeenPlayer = Time.time;
+            lastSeenPlayerTime = Time.time;
             EndSearch();
             // Chiikawa switches straight to its fleeing state; Usagi first stands angry.
             Change(character == Character.Chiikawa ? State.Chase : State.Angry);
