@@ -33,7 +33,7 @@ namespace UnityEngine {
         /// </summary>
         public static void Step(float deltaTime) {
             Time.deltaTime = deltaTime; Time.time += deltaTime;
-            var behaviours = objects.Where(o => o.activeInHierarchy).SelectMany(o => o.GetComponents<MonoBehaviour>()).ToList();
+            var behaviours = Object.FindObjectsOfType<MonoBehaviour>();
             foreach(var behaviour in behaviours.Where(b => !b.started)) { behaviour.started = true; behaviour.Start(); }
             foreach(var behaviour in behaviours) if(behaviour.gameObject.activeInHierarchy) behaviour.Update();
             foreach(var coroutine in coroutines.ToList()) {
